@@ -24,6 +24,20 @@ namespace BelteRen
 			this.m_DelegateCheckDemo = new ThreadNotifyDelegate(this.ThreadNotify_CheckDemo);
 		}
 
+		/// <summary>
+		/// Starts the licence watch, which asks the licence server at once; without a licence the
+		/// demo is activated and the demo thread started. Subscribe to the events before calling it.
+		/// </summary>
+		public unsafe void Init()
+		{
+			this.m_pcCM = CD_CCodeMeter.Create(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.m_DelegateLicenseLost), System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.m_DelegateLicenseGot));
+			if (!this.m_bLicenseOK)
+			{
+				this.ActivateDemo();
+				this.m_pcDemoThread = CD_CThread.Create(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(this.m_DelegateCheckDemo));
+			}
+		}
+
 		public virtual event LicenceEventHandler LicenceLost;
 		public virtual event LicenceEventHandler LicenceGot;
 		public virtual event LicenceEventHandler DemoExpired;
@@ -228,10 +242,32 @@ namespace BelteRen
 			this.ReleaseResources();
 		}
 
+		/// <summary>
+		/// Stops and frees the demo thread and the licence watch; after it no event is raised.
+		/// </summary>
+		private unsafe void ReleaseResources()
+		{
+			if (this.m_pcDemoThread != null)
+			{
+				CD_CThread.Delete(this.m_pcDemoThread);
+				this.m_pcDemoThread = null;
+			}
+			if (this.m_pcCM != null)
+			{
+				CD_CCodeMeter.Delete(this.m_pcCM);
+				this.m_pcCM = null;
+			}
+		}
+
 		public void Dispose()
 		{
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
+		}
+
+		~WebLicence()
+		{
+			this.Dispose(false);
 		}
 
 		private unsafe CD_CCodeMeter* m_pcCM;
