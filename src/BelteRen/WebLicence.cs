@@ -132,26 +132,26 @@ namespace BelteRen
 		{
 			// Copying the handler first keeps a concurrent unsubscribe from nulling it between the
 			// check and the call.
-			LicenceEventHandler temp0 = this.LicenceLost;
-			if (temp0 != null)
+			LicenceEventHandler handler = this.LicenceLost;
+			if (handler != null)
 			{
-				temp0.Invoke();
+				handler.Invoke();
 			}
 		}
 		protected virtual void raise_LicenceGot()
 		{
-			LicenceEventHandler temp0 = this.LicenceGot;
-			if (temp0 != null)
+			LicenceEventHandler handler = this.LicenceGot;
+			if (handler != null)
 			{
-				temp0.Invoke();
+				handler.Invoke();
 			}
 		}
 		protected virtual void raise_DemoExpired()
 		{
-			LicenceEventHandler temp0 = this.DemoExpired;
-			if (temp0 != null)
+			LicenceEventHandler handler = this.DemoExpired;
+			if (handler != null)
 			{
-				temp0.Invoke();
+				handler.Invoke();
 			}
 		}
 
