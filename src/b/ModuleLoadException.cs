@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.Serialization;
@@ -70,16 +69,15 @@ namespace b
         public override string ToString()
         {
             // Missing exceptions print as empty sections rather than failing.
-            string text = (this.InnerException != null) ? this.InnerException.ToString() : string.Empty;
-            string text2 = (this.NestedException != null) ? this.NestedException.ToString() : string.Empty;
-            // Layout is identical to formatString: type, message, primary exception, nested
-            // exception.
-            return string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", new object[]
+            string innerText = (this.InnerException != null) ? this.InnerException.ToString() : string.Empty;
+            string nestedText = (this.NestedException != null) ? this.NestedException.ToString() : string.Empty;
+            // Layout: type, message, primary exception, nested exception.
+            return string.Format(ModuleLoadExceptionHandlerException.formatString, new object[]
             {
                 base.GetType(),
                 this.Message ?? string.Empty,
-                text ?? string.Empty,
-                text2 ?? string.Empty
+                innerText ?? string.Empty,
+                nestedText ?? string.Empty
             });
         }
 
