@@ -138,10 +138,10 @@ namespace b
         [SecuritySafeCritical]
         private ModuleUninitializer()
         {
-            EventHandler value = new EventHandler(this.SingletonDomainUnload);
+            EventHandler unloadHandler = new EventHandler(this.SingletonDomainUnload);
             // The same handler serves both unload and process exit, so handlers may run at either.
-            AppDomain.CurrentDomain.DomainUnload += value;
-            AppDomain.CurrentDomain.ProcessExit += value;
+            AppDomain.CurrentDomain.DomainUnload += unloadHandler;
+            AppDomain.CurrentDomain.ProcessExit += unloadHandler;
         }
 
         [SecurityCritical]
